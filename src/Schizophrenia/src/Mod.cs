@@ -10,6 +10,9 @@ using MelonLoader;
 using Schizophrenia.Severitys;
 using UnityEngine;
 
+[assembly: MelonInfo(typeof(Schizophrenia.SchizophreniaMod), "Schizophrenia", "1.0.0", null)]
+[assembly: MelonGame("Stress Level Zero", "BONELAB")]
+
 namespace Schizophrenia;
 
 public class SchizophreniaMod : MelonMod
@@ -773,7 +776,7 @@ public class SchizophreniaMod : MelonMod
         }
 
         pendingSeverityTimeAdjustmentSeconds += adjustmentSeconds;
-        currentSeverityEndTime -= adjustmentSeconds;
+        currentSeverityEndTime += adjustmentSeconds;
     }
 
     private float GetCurrentSeveritySecondsRemaining()
