@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Globalization;
 using System.IO.Compression;
 using System.Linq;
 using System.Reflection;
@@ -64,13 +65,18 @@ namespace Schizophrenia.Tests
             File.WriteAllBytes(Path.Combine(ModFolder, folder, fileName), data);
         }
 
-        /// <summary>Creates the mod, calls OnInitializeMelon and lets the folder loading finish.</summary>
-        public void Init()
+        /// <summary>Creates the mod and calls OnInitializeMelon; by default lets the folder loading finish.</summary>
+        public void Init(bool settle = true)
         {
             Mod = new SchizophreniaMod();
             Mod.OnInitializeMelon();
-            Run(0.2f);
+            if (settle)
+            {
+                Run(0.2f);
+            }
         }
+
+        public int Mark => output.GetStringBuilder().Length;
 
         /// <summary>Frame steps of the given length (1/60 s by default) for the given game time.</summary>
         public void Run(float seconds, float frame = 1f / 60f)
@@ -80,6 +86,53 @@ namespace Schizophrenia.Tests
                 MelonHost.Step(frame);
             }
         }
+
+        /// <summary>Runs frames and returns each sound the speaker played, with the game time of its frame.</summary>
+        public List<(float Time, Sound Sound)> Record(float seconds, float frame = 1f / 60f)
+        {
+            List<(float, Sound)> heard = new List<(float, Sound)>();
+            for (float elapsed = 0f; elapsed < seconds - 1e-4f; elapsed += frame)
+            {
+                int mark = Mark;
+                MelonHost.Step(frame);
+                heard.AddRange(Sounds(mark).Select(sound => (Time.time, sound)));
+            }
+
+            return heard;
+        }
+
+        public List<Sound> Sounds(int from = 0)
+        {
+            return SoundLine.Matches(Output.Substring(from)).Select(m => new Sound(
+                m.Groups[1].Value,
+                new Vector3(Number(m, 2), Number(m, 3), Number(m, 4)),
+                Number(m, 5),
+                Number(m, 6),
+                m.Groups[7].Value)).ToList();
+        }
+
+        public List<string> Notifications(int from = 0)
+        {
+            return Output.Substring(from).Split('\n').Where(l => l.StartsWith("[Notification] ")).ToList();
+        }
+
+        /// <summary>The timer's lines: the severity it counts down to and the seconds left.</summary>
+        public List<(int Severity, int Seconds)> Timer(int from = 0)
+        {
+            return TimerLine.Matches(Output.Substring(from)).Select(m => (
+                int.Parse(m.Groups[1].Value),
+                int.Parse(m.Groups[2].Value) * 60 + int.Parse(m.Groups[3].Value))).ToList();
+        }
+
+        public static AudioClip GameClip(string name, float seconds, float amplitude = 0f)
+        {
+            AudioClip clip = AudioClip.Create(name, (int)(seconds * 8000), 1, 8000, false);
+            clip.SetData(Enumerable.Range(0, clip.samples).Select(i => amplitude * MathF.Sin(i * 0.35f)).ToArray(), 0);
+            return clip;
+        }
+
+        /// <summary>The distance across the floor, heights left out.</summary>
+        public static float Flat(Vector3 a, Vector3 b) => MathF.Sqrt((a.x - b.x) * (a.x - b.x) + (a.z - b.z) * (a.z - b.z));
 
         public static Element Find(params string[] path)
         {
@@ -112,12 +165,21 @@ namespace Schizophrenia.Tests
 
         public static List<AudioSource> Playing() => All<AudioSource>().Where(s => s.isPlaying).ToList();
 
+        private static readonly Regex SoundLine = new Regex(
+            @"^\[Audio\] (.*) at \((\S+), (\S+), (\S+)\) volume (\S+) pitch (\S+) group (\S+)$", RegexOptions.Multiline);
+
+        private static readonly Regex TimerLine = new Regex(@"\[Timer\] (?:Developer adjustment applied; )?Severity (\d) in (\d+):(\d+)\.");
+
+        private static float Number(Match match, int group) => float.Parse(match.Groups[group].Value, CultureInfo.InvariantCulture);
+
         public void Dispose()
         {
             MelonHost.Shutdown();
             Console.SetOut(console);
         }
     }
+
+    public sealed record Sound(string Clip, Vector3 Position, float Volume, float Pitch, string Group);
 
     /// <summary>Test files written by the tests themselves.</summary>
     public static class Files
