@@ -187,11 +187,6 @@ namespace UnityEngine
             return gameObject.GetComponentInChildren<T>(includeInactive);
         }
 
-        public Il2CppArrayBase<T> GetComponentsInChildren<T>(bool includeInactive) where T : Component
-        {
-            return gameObject.GetComponentsInChildren<T>(includeInactive);
-        }
-
         public T GetComponentInParent<T>() where T : Component
         {
             for (Transform current = transform; current != null; current = current.parent)
