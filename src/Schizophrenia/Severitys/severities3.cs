@@ -1207,7 +1207,7 @@ namespace Schizophrenia.Severitys
                 GameObject flashObject = CreateRandomFlashOverlay();
                 if (flashObject == null)
                 {
-                    yield break;
+                    continue;
                 }
 
                 yield return new WaitForSecondsRealtime(FlashDurationSeconds);
