@@ -178,6 +178,15 @@ namespace Schizophrenia.Tests
             Control("Rewind Severity Timer 30 Seconds");
             world.Run(1f);
             Assert.Equal(before - 2, world.Timer()[^1].Seconds);
+
+            // The countdown that a restart replaces wakes first and must leave the adjustment to the new one.
+            world.Run(0.5f);
+            int mark = world.Mark;
+            Control("Start Severity 2 Now");
+            Control("Advance Severity Timer 30 Seconds");
+            world.Run(1.2f);
+            List<(int Severity, int Seconds)> lines = world.Timer(mark);
+            Assert.Equal(lines[0].Seconds - 31, lines[^1].Seconds);
         }
 
         [Fact]

@@ -536,7 +536,7 @@ public class SchizophreniaMod : MelonMod
             yield return new WaitForSeconds(waitDuration);
             remainingTime -= waitDuration;
 
-            if (currentSeverity > 0 && pendingSeverityTimeAdjustmentSeconds != 0.0f)
+            if (IsCurrentCycle(thisTimerVersion) && currentSeverity > 0 && pendingSeverityTimeAdjustmentSeconds != 0.0f)
             {
                 float adjustment = pendingSeverityTimeAdjustmentSeconds;
                 if (currentSeverity == 1)
