@@ -44,9 +44,9 @@ namespace Schizophrenia.Severitys
         private const string DisappearAudioFolderName = "Audio3";
         private const string EntityImageFolderName = "entities1";
         private const string FlashImageFolderName = "flash";
-        private const string FakeFightNpcBarcode = "c1534c5a-d82d-4f65-89fd-a4954e756c6c";
-        private const string FakeFightCraniumBarcode = "c1534c5a-4583-48b5-ac3f-eb9543726162";
-        private const string FakeFightFinnBarcode = "c1534c5a-2ab7-46fe-b0d6-7495466f7264";
+        private const string FakeFightNullBodyBarcode = "c1534c5a-d82d-4f65-89fd-a4954e756c6c";
+        private const string FakeFightCrabletBarcode = "c1534c5a-4583-48b5-ac3f-eb9543726162";
+        private const string FakeFightCorruptedFordBarcode = "c1534c5a-2ab7-46fe-b0d6-7495466f7264";
         private const float DeveloperDisappearSoundDistanceFeet = 7f;
         private const float FakeFightSpawnClaimRadiusMeters = 2f;
         private const int FakeFightEngageAttempts = 3;
@@ -527,9 +527,9 @@ namespace Schizophrenia.Severitys
 
             string[] spawnBarcodes =
             {
-                FakeFightNpcBarcode,
-                FakeFightCraniumBarcode,
-                FakeFightFinnBarcode,
+                FakeFightNullBodyBarcode,
+                FakeFightCrabletBarcode,
+                FakeFightCorruptedFordBarcode,
             };
 
             for (int i = spawnBarcodes.Length - 1; i > 0; i--)
@@ -569,15 +569,15 @@ namespace Schizophrenia.Severitys
 
         private static string GetNpcDisplayName(string barcode)
         {
-            if (barcode == FakeFightNpcBarcode)
+            if (barcode == FakeFightNullBodyBarcode)
             {
                 return "Null Body";
             }
-            if (barcode == FakeFightCraniumBarcode)
+            if (barcode == FakeFightCrabletBarcode)
             {
                 return "Crablet";
             }
-            if (barcode == FakeFightFinnBarcode)
+            if (barcode == FakeFightCorruptedFordBarcode)
             {
                 return "Corrupted Ford (Early Exit Zombie)";
             }
