@@ -73,7 +73,7 @@ namespace Schizophrenia.Severitys
         const string EntityImageFolderName = "entities";
 
         Volume severity2Volume;
-        readonly List<AudioClip> severity2AudioClips = new List<AudioClip>();
+        readonly List<AudioClip> spatialAudioClips = new List<AudioClip>();
         readonly List<AudioClip> headAudioClips = new List<AudioClip>();
         readonly List<AudioClip> entityAudioClips = new List<AudioClip>();
         readonly List<AudioClip> medicationAudioClips = new List<AudioClip>();
@@ -345,10 +345,10 @@ namespace Schizophrenia.Severitys
 
         public void PlayRandomSpatialSoundNow()
         {
-            if (severity2AudioClips.Count == 0)
+            if (spatialAudioClips.Count == 0)
                 return;
 
-            PlayAudioClip(severity2AudioClips[UnityEngine.Random.Range(0, severity2AudioClips.Count)], false, true);
+            PlayAudioClip(spatialAudioClips[UnityEngine.Random.Range(0, spatialAudioClips.Count)], false, true);
         }
 
         public void PlayRandomHeadSoundNow()
@@ -861,7 +861,7 @@ namespace Schizophrenia.Severitys
                     }
                     else
                     {
-                        severity2AudioClips.Add(audioClip);
+                        spatialAudioClips.Add(audioClip);
                     }
 
                     loadedAnyAudio = true;
@@ -895,11 +895,11 @@ namespace Schizophrenia.Severitys
 
         private void StartSpatialAudioLoop()
         {
-            if (!running || !spatialAudioEnabled || severity2AudioClips.Count == 0)
+            if (!running || !spatialAudioEnabled || spatialAudioClips.Count == 0)
                 return;
 
             int thisLoop = ++spatialAudioLoopVersion;
-            MelonCoroutines.Start(PlayRandomAudio(severity2AudioClips, false, thisLoop));
+            MelonCoroutines.Start(PlayRandomAudio(spatialAudioClips, false, thisLoop));
         }
 
         private void StartHeadAudioLoop()
