@@ -323,9 +323,8 @@ public class SchizophreniaMod : MelonMod
         string displayName = string.IsNullOrEmpty(imageName)
             ? Path.GetFileNameWithoutExtension(imagePath)
             : imageName;
-        string selectedImagePath = imagePath;
         entityImageOptionsPage.CreateFunction(displayName, Color.white,
-            () => severities2.SpawnSpecificEntityImageForDeveloper(selectedImagePath));
+            () => severities2.SpawnSpecificEntityImageForDeveloper(imagePath));
     }
 
     private void AddSeverity3EntityImageOption(string imageName, string imagePath)
@@ -343,9 +342,8 @@ public class SchizophreniaMod : MelonMod
         string displayName = string.IsNullOrEmpty(imageName)
             ? Path.GetFileNameWithoutExtension(imagePath)
             : imageName;
-        string selectedImagePath = imagePath;
         severity3EntityImageOptionsPage.CreateFunction(displayName, Color.white,
-            () => severities3.SpawnSpecificEntityImageNow(selectedImagePath));
+            () => severities3.SpawnSpecificEntityImageNow(imagePath));
     }
 
     private void ToggleSeverity1Audio(bool enabled)
@@ -477,8 +475,7 @@ public class SchizophreniaMod : MelonMod
         }
 
         timerRunning = true;
-        int cycleVersion = timerVersion;
-        MelonCoroutines.Start(SeverityCycle(cycleVersion));
+        MelonCoroutines.Start(SeverityCycle(timerVersion));
     }
 
     private IEnumerator SeverityCycle(int thisTimerVersion)

@@ -279,7 +279,6 @@ namespace Schizophrenia.Severitys
 
             nextMissingClipScanTime = Time.time + MissingClipRescanIntervalSeconds;
             int voiceClipCount = CountClips(npcVoiceClips);
-            int painClipCount = CountClips(npcPainClips);
             if (voiceClipCount > 0)
             {
                 LogNpcGroups("General", npcVoiceClips);

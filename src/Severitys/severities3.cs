@@ -691,11 +691,11 @@ namespace Schizophrenia.Severitys
                     rotation,
                     Vector3.one,
                     false,
-                    new System.Action<GameObject>(spawned =>
+                    spawned =>
                     {
                         RegisterFakeFightNpc(spawned, thisFight);
-                    }),
-                    new System.Action<GameObject>(_ => { })
+                    },
+                    _ => { }
                 );
             }
             catch (System.Exception)
@@ -723,7 +723,6 @@ namespace Schizophrenia.Severitys
                 return;
             }
 
-            AIBrain fakeFightBrain = spawned.GetComponentInChildren<AIBrain>(true);
             Poolee poolee = spawned.GetComponent<Poolee>();
             if (poolee == null)
             {
@@ -1273,10 +1272,6 @@ namespace Schizophrenia.Severitys
                 UnityEngine.Object.Destroy(activeFlashOverlay);
             }
             activeFlashOverlay = CreateScreenImageOverlay(selectedImage, "Schizophrenia Severity 3 Flash");
-            if (activeFlashOverlay == null)
-            {
-                return null;
-            }
             return activeFlashOverlay;
         }
 
