@@ -145,7 +145,7 @@ public class SchizophreniaMod : MelonMod
         globalEffectsPage.CreateBool("Audio4 on Take Your Meds", Color.white, medicationSoundEnabled, SetMedicationSoundEnabled);
         globalEffectsPage.CreateFunction("Send Random Delusion Now", Color.white, () => ShowSeverityDelusion(currentSeverity > 0 ? currentSeverity : 1, true));
         globalEffectsPage.CreateFunction("Play Random Audio4 Medication Sound Now", Color.white, () => severities2.PlayMedicationSound());
-        globalEffectsPage.CreateFunction("Fade Out All Mod Audio Now", Color.white, () => SchizophreniaAudio.FadeOutCurrent(0.75f));
+        globalEffectsPage.CreateFunction("Fade Out All Mod Audio Now", Color.white, () => SchizophreniaAudio.FadeOutCurrent());
         globalEffectsPage.CreateFunction("Clear All Severity Entities Now", Color.white, ClearAllSeverityEntities);
 
         Page severity1FeaturesPage = developerPage.CreatePage("Severity 1 Features");
@@ -420,7 +420,7 @@ public class SchizophreniaMod : MelonMod
             severities3?.StopFakeFightNow();
             RestoreGameMusicVolume();
             severities2?.DismissEntityForMedication();
-            SchizophreniaAudio.FadeOutCurrent(0.75f);
+            SchizophreniaAudio.FadeOutCurrent();
             ResetToNormal();
         }
     }
@@ -665,7 +665,7 @@ public class SchizophreniaMod : MelonMod
 
         if (!schizophreniaEnabled)
         {
-            SchizophreniaAudio.FadeOutCurrent(0.75f);
+            SchizophreniaAudio.FadeOutCurrent();
 
             if (medicationSoundEnabled)
                 severities2?.PlayMedicationSound();
@@ -677,7 +677,7 @@ public class SchizophreniaMod : MelonMod
         pendingSeverityTimeAdjustmentSeconds = 0.0f;
         ResetToNormal();
         StartSeverityCycle();
-        SchizophreniaAudio.FadeOutCurrent(0.75f);
+        SchizophreniaAudio.FadeOutCurrent();
 
         if (medicationSoundEnabled)
             severities2?.PlayMedicationSound();

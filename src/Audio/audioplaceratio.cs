@@ -77,7 +77,7 @@ namespace Schizophrenia
             }
 
             float normalized = Mathf.Clamp01(
-                (20f * Mathf.Log10(Mathf.Max(smoothedRms, 0.00001f)) - QuietMixDecibels) / 30f
+                (20f * Mathf.Log10(Mathf.Max(smoothedRms, 0.00001f)) - QuietMixDecibels) / (LoudMixDecibels - QuietMixDecibels)
             );
             return Mathf.Lerp(QuietPlaybackVolume, LoudPlaybackVolume, normalized);
         }

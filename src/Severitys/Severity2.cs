@@ -169,9 +169,9 @@ namespace Schizophrenia.Severitys
             RestoreRadialMenuText();
             DestroyActiveEntityImage(false);
             RestoreClipboardText();
-            SchizophreniaAudio.FadeOutCategory("Severity2Spatial", 0.75f);
-            SchizophreniaAudio.FadeOutCategory("Severity2Head", 0.75f);
-            SchizophreniaAudio.FadeOutCategory("Severity2Entity", 0.75f);
+            SchizophreniaAudio.FadeOutCategory("Severity2Spatial");
+            SchizophreniaAudio.FadeOutCategory("Severity2Head");
+            SchizophreniaAudio.FadeOutCategory("Severity2Entity");
             EndVisuals();
         }
 
@@ -233,7 +233,7 @@ namespace Schizophrenia.Severitys
             if (enabled && running)
                 StartSpatialAudioLoop();
             else if (!enabled)
-                SchizophreniaAudio.FadeOutCategory("Severity2Spatial", 0.75f);
+                SchizophreniaAudio.FadeOutCategory("Severity2Spatial");
         }
 
         public void SetHeadAudioEnabled(bool enabled)
@@ -243,7 +243,7 @@ namespace Schizophrenia.Severitys
             if (enabled && running)
                 StartHeadAudioLoop();
             else if (!enabled)
-                SchizophreniaAudio.FadeOutCategory("Severity2Head", 0.75f);
+                SchizophreniaAudio.FadeOutCategory("Severity2Head");
         }
 
         public void SetEntityImagesEnabled(bool enabled)
@@ -258,7 +258,7 @@ namespace Schizophrenia.Severitys
             else if (!enabled)
             {
                 DestroyActiveEntityImage(false);
-                SchizophreniaAudio.FadeOutCategory("Severity2Entity", 0.75f);
+                SchizophreniaAudio.FadeOutCategory("Severity2Entity");
             }
         }
 
@@ -266,7 +266,7 @@ namespace Schizophrenia.Severitys
         {
             entityAudioEnabled = enabled;
             if (!enabled)
-                SchizophreniaAudio.FadeOutCategory("Severity2Entity", 0.75f);
+                SchizophreniaAudio.FadeOutCategory("Severity2Entity");
         }
 
         private void BeginVisuals()

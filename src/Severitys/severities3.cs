@@ -169,7 +169,7 @@ namespace Schizophrenia.Severitys
             {
                 DestroyEntityImage(activeEntityImages[i], playDisappearSound: false);
             }
-            SchizophreniaAudio.FadeOutCurrent(0.75f);
+            SchizophreniaAudio.FadeOutCurrent();
             severities2?.RestoreRadialMenuText();
 
             if (severity3Volume != null)
@@ -241,7 +241,7 @@ namespace Schizophrenia.Severitys
             }
             else if (!enabled)
             {
-                SchizophreniaAudio.FadeOutCategory("Severity3Head", 0.75f);
+                SchizophreniaAudio.FadeOutCategory("Severity3Head");
             }
         }
 
@@ -259,7 +259,7 @@ namespace Schizophrenia.Severitys
                 {
                     DestroyEntityImage(activeEntityImages[i], playDisappearSound: false);
                 }
-                SchizophreniaAudio.FadeOutCategory("Severity3Entity", 0.75f);
+                SchizophreniaAudio.FadeOutCategory("Severity3Entity");
             }
         }
 
@@ -954,7 +954,7 @@ namespace Schizophrenia.Severitys
             {
                 DestroyEntityImage(activeEntityImages[i]);
             }
-            SchizophreniaAudio.FadeOutCategory("Severity3Entity", 0.75f);
+            SchizophreniaAudio.FadeOutCategory("Severity3Entity");
         }
 
         public void LoadAudioFiles()
